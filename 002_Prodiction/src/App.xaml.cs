@@ -1,0 +1,8 @@
+namespace Prodiction
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}
