@@ -481,7 +481,7 @@ namespace BootMan
             if (listbox != null)
             {
                 foreach (string key in DeviceID.Keys)
-                    listbox.Items.Add(new BootLoaderDetItem(key, DeviceID[key]));
+                    listbox.Items.Add(new DevDetListItem(key, DeviceID[key]));
             }
         }
 

@@ -373,7 +373,7 @@ namespace BootMan
             {
                 foreach (string item in DeviceID.Keys)
                 {
-                    listbox.Items.Add(new BootLoaderDetItem(item, DeviceID[item]));
+                    listbox.Items.Add(new DevDetListItem(item, DeviceID[item]));
                 }
             }
         }

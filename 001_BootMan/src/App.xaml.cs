@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BootMan
+{
+    public partial class App : Application
+    {
+    }
+}
