@@ -23,10 +23,11 @@ namespace BootMan
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             string[] args = Environment.GetCommandLineArgs();
+            Dictionary<string, Stream> modules = ModuleStream.Connected();
             if (args.Length == 5)
             {
                 BootloaderableDeviceDetails details = new BootloaderableDeviceDetails(profileList, args[1]);
-                foreach (KeyValuePair<string, Stream> module in ModuleStream.Connected())
+                foreach (KeyValuePair<string, Stream> module in modules)
                 {
                     details.refreshDateTime();
                     TellBootloaderableListItem item = new TellBootloaderableListItem(module.Key, module.Value, args[3], details);
@@ -36,7 +37,7 @@ namespace BootMan
             }
             else
             {
-                foreach (KeyValuePair<string, Stream> module in ModuleStream.Connected())
+                foreach (KeyValuePair<string, Stream> module in modules)
                     deviceList.Items.Add(new TellFlashLoaderListItem(module.Key, module.Value));
             }
         }
