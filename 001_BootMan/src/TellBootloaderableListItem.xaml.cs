@@ -58,9 +58,9 @@ namespace BootMan
             foreach (string key in DeviceTypes.Keys)
                 cbType.Items.Add(key);
 
-            // The TypeId is used as an index into the combo list, which follows the order in which
-            // the names were added.
-            cbType.SelectedIndex = (int)details.TypeId;
+            // The combo list follows the order in which the names were added, so the TypeId's
+            // position among the values is its index; a TypeId that isn't listed selects nothing.
+            cbType.SelectedIndex = new List<int>(DeviceTypes.Values).IndexOf((int)details.TypeId);
             // Reading the identity here means the unlock and the identity read, or a blank block
             // being written, happen while the control is built, on the UI thread.
             BootloaderableDeviceDetails newdetails = ReadDeviceID();
@@ -111,6 +111,9 @@ namespace BootMan
         /// </summary>
         void readthread()
         {
+            FileStream fw = null;
+            // One read or write at a time: they share the device's position.
+            lock (device)
             try
             {
                 Microsoft.Win32.SaveFileDialog file = new SaveFileDialog();
@@ -124,7 +127,7 @@ namespace BootMan
                     // 16 KiB is the bulk chunk size; the last stretch is read 512 bytes at a time,
                     // so the end of the device is read in sector-sized pieces.
                     byte[] buffer = new byte[2048 * 8];
-                    FileStream fw = new FileStream(file.FileName, FileMode.Create);
+                    fw = new FileStream(file.FileName, FileMode.Create);
                     int cnt = 0;
                     // The unlock leaves the device stream at offset 0, so the dump starts from the
                     // first byte.
@@ -158,6 +161,8 @@ namespace BootMan
             }
             catch (Exception e)
             {
+                if (fw != null)
+                    fw.Close();
                 MessageBox.Show(e.Message);
             }
 
@@ -167,6 +172,8 @@ namespace BootMan
         {
 
             Thread rd = new Thread(readthread);
+            // The file dialogs need a single-threaded apartment.
+            rd.SetApartmentState(ApartmentState.STA);
             rd.Start();
         }
 
@@ -177,8 +184,11 @@ namespace BootMan
         /// </summary>
         void writethread()
         {
+            Stream written = source;
             if (!isTargetValid)
             {
+                if (written != null)
+                    written.Close();
                 MessageBox.Show("Download stopped at start point");
                 Dispatcher.Invoke(new Action(() =>
                 {
@@ -187,9 +197,9 @@ namespace BootMan
             }
             else
             {
+                lock (device)
                 try
                 {
-                    Stream written = source;
                     // Pause before the transfer begins.
                     Thread.Sleep(500);
 
@@ -199,6 +209,9 @@ namespace BootMan
                         if (FwFile.ShowDialog() == true)
                             written = new StreamReader(FwFile.FileName).BaseStream;
                     }
+                    // No source was given and the dialog was cancelled.
+                    if (written == null)
+                        return;
 
                     written.Seek(0, SeekOrigin.Begin);
 
@@ -264,11 +277,16 @@ namespace BootMan
                         }
                     }
                     else
+                    {
+                        written.Close();
                         MessageBox.Show("File too long");
+                    }
 
                 }
                 catch (Exception e)
                 {
+                    if (written != null)
+                        written.Close();
                     MessageBox.Show(e.Message);
                 }
             }
@@ -456,6 +474,7 @@ namespace BootMan
 
                 StreamReader rd = new StreamReader(AppDomain.CurrentDomain.BaseDirectory + "cfg.txt");
                 String str = "CFGX: " + rd.ReadLine() + '\0';
+                rd.Close();
 
                 Byte[] buf = Encoding.UTF8.GetBytes(str);
                 GetStream().Write(buf, 0, buf.Length);
@@ -491,6 +510,7 @@ namespace BootMan
             if (DeviceID.ContainsKey(key))
             {
                 DeviceID[key] = value.ToString();
+                flag = true;
             }
 
             return flag;
@@ -577,6 +597,7 @@ namespace BootMan
             if (ValidateDeviceID())
             {
                 Thread th = new Thread(writethread);
+                th.SetApartmentState(ApartmentState.STA);
                 th.Start();
             }
             else
@@ -591,6 +612,7 @@ namespace BootMan
             if (ValidateDeviceID())
             {
                 Thread th = new Thread(writethread);
+                th.SetApartmentState(ApartmentState.STA);
                 th.Start();
             }
             else

@@ -102,6 +102,9 @@ namespace BootMan
 
         private void readthread()
         {
+            FileStream s = null;
+            // One read or write at a time: they share the device's position.
+            lock (device)
             try
             {
                 int cnt;
@@ -115,7 +118,7 @@ namespace BootMan
                             progress.Maximum = GetStream().Length;
                         }));
                         byte[] buff = new byte[16384];
-                        FileStream s = new FileStream(dialog.FileName, FileMode.Create);
+                        s = new FileStream(dialog.FileName, FileMode.Create);
                         cnt = 0;
                         // The unlock sequence runs before the loop so that the dump starts at
                         // offset 0.
@@ -149,6 +152,8 @@ namespace BootMan
             }
             catch (Exception e)
             {
+                if (s != null)
+                    s.Close();
                 MessageBox.Show(e.Message);
             }
         }
@@ -156,15 +161,18 @@ namespace BootMan
         private void btRead_Click(object sender, RoutedEventArgs e)
         {
             Thread thread = new Thread(new ThreadStart(this.readthread));
+            // The file dialogs need a single-threaded apartment.
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
 
         private void writethread()
         {
+            Stream str = source;
+            lock (device)
             try
             {
                 Thread.Sleep(500);
-                Stream str = source;
                 if (str == null)
                 {
                     OpenFileDialog dialog = new OpenFileDialog();
@@ -263,11 +271,14 @@ namespace BootMan
                 }
                 else
                 {
+                    str.Close();
                     MessageBox.Show("File too long");
                 }
             }
             catch (Exception e)
             {
+                if (str != null)
+                    str.Close();
                 MessageBox.Show(e.Message);
             }
         }
@@ -454,12 +465,14 @@ namespace BootMan
         public void DownloadFile()
         {
             Thread thread = new Thread(new ThreadStart(this.writethread));
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
 
         private void btWrite_Click(object sender, RoutedEventArgs e)
         {
             Thread thread = new Thread(new ThreadStart(this.writethread));
+            thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
     }

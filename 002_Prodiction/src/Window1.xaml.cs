@@ -38,6 +38,8 @@ namespace Prodiction
             this.btfwloader.IsEnabled = false;
             
             
+            if (process != null)
+                process.Dispose();
             process = new Process();
             process.StartInfo.FileName = "content\\RealICECMD.exe";
             process.StartInfo.Arguments = "-P32MX795F512H -E -Fcontent\\BootLoader.hex -N1d000000,1d004FFF -M -L";
@@ -55,6 +57,7 @@ namespace Prodiction
 
                 process.Disposed += process_Disposed;
                 process.Exited += this.process_Exited;
+                process.EnableRaisingEvents = true;
 
                 // Output and error events are raised only after these reads begin, so the handlers
                 // are attached first.
@@ -87,7 +90,11 @@ namespace Prodiction
         private void process_Exited(object sender, EventArgs e)
         {
             process.Exited -= process_Exited;
-            this.btbootloader.IsEnabled = true;
+            // Exited is raised off the UI thread, so the button change goes through the dispatcher.
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                this.btbootloader.IsEnabled = true;
+            }));
         }
 
 
@@ -115,11 +122,14 @@ namespace Prodiction
                 byte[] data = new byte[fileStream.Length - 3];
                 fileStream.Read(data, 0, (int)fileStream.Length - 3);
                 fileName = System.Text.Encoding.UTF8.GetString(data);
+                fileStream.Close();
             }
             else
                 return;
 
 			//Launch the command to flash the firmware
+            if (process != null)
+                process.Dispose();
             process = new Process();
             process.StartInfo.FileName = "content\\\\BootMan.exe";
             // Quotes are stripped from the name before it is wrapped in quotes. A name ABC gives
@@ -134,6 +144,7 @@ namespace Prodiction
             {
                 process.Disposed += this.process_Disposed;
                 process.Exited += this.process_Exited;
+                process.EnableRaisingEvents = true;
             }
             else        // If not, 'enable' the two button
             {
