@@ -6,14 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Threading;
 using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
-using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Threading;
-using Microsoft.Win32;
-using System.IO;
 
 namespace BootMan
 {
