@@ -131,7 +131,7 @@ namespace Prodiction
             if (process != null)
                 process.Dispose();
             process = new Process();
-            process.StartInfo.FileName = "content\\\\BootMan.exe";
+            process.StartInfo.FileName = "content\\BootMan.exe";
             // Quotes are stripped from the name before it is wrapped in quotes. A name ABC gives
             // the arguments "ABC" preloader.bin "ABC.bin" root.bin.
             string quotedName = "\"" + fileName.Replace("\"", string.Empty);
