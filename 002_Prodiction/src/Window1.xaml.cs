@@ -110,7 +110,7 @@ namespace Prodiction
 
         private void btfwloader_Click(object sender, RoutedEventArgs e)
         {
-            string fileName = string.Empty;
+            string typeName = string.Empty;
             
 
             System.IO.Stream fileStream = new FileStream("content\\type.txt", FileMode.Open, FileAccess.Read);
@@ -121,7 +121,7 @@ namespace Prodiction
                 // throws.
                 byte[] data = new byte[fileStream.Length - 3];
                 fileStream.Read(data, 0, (int)fileStream.Length - 3);
-                fileName = System.Text.Encoding.UTF8.GetString(data);
+                typeName = System.Text.Encoding.UTF8.GetString(data);
                 fileStream.Close();
             }
             else
@@ -134,8 +134,8 @@ namespace Prodiction
             process.StartInfo.FileName = "content\\BootMan.exe";
             // Quotes are stripped from the name before it is wrapped in quotes. A name ABC gives
             // the arguments "ABC" preloader.bin "ABC.bin" root.bin.
-            string quotedName = "\"" + fileName.Replace("\"", string.Empty);
-            process.StartInfo.Arguments = quotedName + "\" preloader.bin " + quotedName + ".bin\" root.bin";
+            string unquotedName = typeName.Replace("\"", string.Empty);
+            process.StartInfo.Arguments = "\"" + unquotedName + "\" preloader.bin \"" + unquotedName + ".bin\" root.bin";
             process.StartInfo.UseShellExecute = false;
             // The image names are relative, so they resolve inside the content folder.
             process.StartInfo.WorkingDirectory = "content";
