@@ -498,14 +498,13 @@ namespace BootMan
 
         public bool setDeviceID(string key, object value)
         {
-            bool flag = false;
             if (DeviceID.ContainsKey(key))
             {
                 DeviceID[key] = value.ToString();
-                flag = true;
+                return true;
             }
 
-            return flag;
+            return false;
         }
 
 
