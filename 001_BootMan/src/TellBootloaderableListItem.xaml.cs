@@ -269,17 +269,18 @@ namespace BootMan
                         }
                     }
                     else
-                    {
-                        written.Close();
                         MessageBox.Show("File too long");
-                    }
 
                 }
                 catch (Exception e)
                 {
+                    MessageBox.Show(e.Message);
+                }
+                finally
+                {
+                    // The source is closed however the transfer ends.
                     if (written != null)
                         written.Close();
-                    MessageBox.Show(e.Message);
                 }
             }
 

@@ -271,15 +271,18 @@ namespace BootMan
                 }
                 else
                 {
-                    str.Close();
                     MessageBox.Show("File too long");
                 }
             }
             catch (Exception e)
             {
+                MessageBox.Show(e.Message);
+            }
+            finally
+            {
+                // The source is closed however the transfer ends.
                 if (str != null)
                     str.Close();
-                MessageBox.Show(e.Message);
             }
         }
 
